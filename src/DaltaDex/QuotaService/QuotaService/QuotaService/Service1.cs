@@ -51,7 +51,6 @@ namespace QuotaService
 
         // This is a test service function
         // return plain xml instead of html
-        [WebGet(UriTemplate = "helloworld")]
         public QuotaFullScanStatus HelloWorld()
         {
             if (QuotaThread != null)
@@ -61,7 +60,6 @@ namespace QuotaService
             return fullScanStatus;
         }
 
-        [WebGet(UriTemplate = "start")]
         public QuotaFullScanStatus Start()
         {
             if (QuotaThread == null)
@@ -72,7 +70,6 @@ namespace QuotaService
             return fullScanStatus;
         }
 
-        [WebGet(UriTemplate = "user?id={UserGuid}")]
         public QuotaActivityResult GetUserSize(Guid UserGuid)
         {
             return FolderScan_GetSizeByUser(UserGuid);
@@ -101,7 +98,6 @@ namespace QuotaService
             QuotaThread = null;
         }
 
-        [WebGet(UriTemplate = "fullscanstartonce")]
         public QuotaFullScanStatus FullScanStartOnce()
         {
             try
@@ -121,7 +117,6 @@ namespace QuotaService
             return fullScanStatus;
         }
 
-        [WebGet(UriTemplate = "fullactivescanstartonce")]
         public QuotaFullScanStatus FullActiveScanStartOnce()
         {
             try
@@ -141,7 +136,6 @@ namespace QuotaService
             return fullScanStatus;
         }
 
-        [WebGet(UriTemplate = "fullscanstartuser?user={UserGuid}")]
         public QuotaFullScanStatus FullScanStartUser(string UserGuid)
         {
             try
@@ -155,7 +149,6 @@ namespace QuotaService
             return fullScanStatus;
         }
 
-        [WebGet(UriTemplate = "fullscanstartdomain?domain={DomainId}")]
         public QuotaFullScanStatus FullScanStartDomain(string DomainId)
         {
             try
@@ -170,7 +163,6 @@ namespace QuotaService
         }
 
 
-        [WebGet(UriTemplate = "fullpath?etag={etag}&size={size}", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
         public Result GetFullPathByEtagSize(string etag, long size)
         {
             Result res = new Result();
@@ -187,7 +179,7 @@ namespace QuotaService
                     return res;
                 }
 
-                string DestPath = System.Web.HttpContext.Current.Request.Headers["x-glad-altpath"];
+                string DestPath = WebOperationContext.Current.IncomingRequest.Headers["x-glad-altpath"];
                 if (!string.IsNullOrEmpty(DestPath))
                     DestPath = System.Web.HttpUtility.UrlDecode(DestPath);
                 
@@ -220,7 +212,6 @@ namespace QuotaService
             return res;
         }
 
-        [WebGet(UriTemplate = "delete?etag={etag}&size={size}", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
         public Result DeleteByEtagSize(string etag, long size)
         {
             Result res = new Result();
@@ -251,7 +242,6 @@ namespace QuotaService
         }
         
 
-        [WebGet(UriTemplate = "folderscanstartonce")]
         public Result FolderScanStartOnce()
         {
             FolderScan_UpdateAllDomain();
