@@ -127,7 +127,7 @@ CREATE TABLE IF NOT EXISTS named_value (Uid TEXT, Name TEXT, Value TEXT, Type TE
             + "COALESCE(q.QuotaUsed, 0) AS QuotaUsed FROM users u LEFT JOIN quota_usage q ON q.Id = u.UserGuid ";
 
         // |DataDirectory| of the connection strings: App_Data under ASP.NET
-        public static string DataDirectory
+        internal static string DataDirectory
         {
             get { return AppDomain.CurrentDomain.GetData("DataDirectory") as string ?? AppDomain.CurrentDomain.BaseDirectory; }
         }
