@@ -426,11 +426,11 @@ namespace QuotaService
             return GetStorageClientByDbUser(dbUser);
         }
 
-public static int loopCount
-{
-get{return fullScanStatus.LoopCount;}
-set{fullScanStatus.LoopCount = value;}
-}
+        public static int loopCount
+        {
+            get { return fullScanStatus.LoopCount; }
+            set { fullScanStatus.LoopCount = value; }
+        }
 
         // Runs every hour; every 20th run is a full scan, the others are folder scans
         public static void FullScanQuotaLoop()
