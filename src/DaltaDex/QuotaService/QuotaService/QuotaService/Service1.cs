@@ -353,7 +353,7 @@ namespace QuotaService
                 WcfClientLibStorage ws = GetStorageClientByGuid(UserGuid);
 
                 //Step 1, Get all Quota Activity
-                bool HasError = false;
+                bool HasMoreActivity = false;
 
                 QuotaActivityResult QuotaUserActivityResult = user.DB.xaf_get_all_quota_activity_by_user(UserGuid);
 
@@ -374,9 +374,9 @@ namespace QuotaService
                     }
 
                     QuotaUserActivityResult = user.DB.xaf_get_all_quota_activity_by_user(UserGuid);
-                    HasError = QuotaUserActivityResult.Activities.Any();
+                    HasMoreActivity = QuotaUserActivityResult.Activities.Any();
 
-                } while (HasError);
+                } while (HasMoreActivity);
 
                 user.DB.xaf_set_quota_delta_usage_by_user_folder(UserGuid, DeltaSize);
                 
