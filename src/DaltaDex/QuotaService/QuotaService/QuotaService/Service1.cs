@@ -409,7 +409,7 @@ namespace QuotaService
                     {
                         if (fnode.IsFolder)
                             continue;
-                        sizeBack += (long)fnode.Size;
+                        sizeBack += fnode.Size;
                     }
                     Marker = DirResult.Marker;
                 }
